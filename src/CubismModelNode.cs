@@ -226,7 +226,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
 
     private void DeferredApplyLayout()
     {
-        if (_layoutLogged) return;
+        if (_layoutLogged || ScaleFit == FitMode.None) return;
 
         if (!_contentBoundsReady)
         {
@@ -384,6 +384,12 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
         {
             _eyeBlink = new CubismEyeBlink();
             _eyeBlink.SetParameterIds(_eyeBlinkIds);
+        }
+
+        if (EnableBreath)
+        {
+            _breath = new CubismBreath();
+            _breath.SetParameters([new() { ParameterId = "ParamBreath", Offset = 0.5f, Peak = 0.5f, Cycle = 3.2f, Weight = 0.5f }]);
         }
 
         var physicsFile = _modelSetting.GetPhysicsFileName();
