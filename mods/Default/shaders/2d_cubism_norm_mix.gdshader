@@ -1,0 +1,14 @@
+shader_type canvas_item;
+render_mode blend_mix;
+
+uniform sampler2D tex_main;
+uniform vec4 color_base;
+uniform vec4 color_multiply;
+uniform vec4 color_screen;
+
+void fragment() {
+	vec4 color = texture(tex_main, UV) * color_base;
+	color.rgb = color.rgb * color_multiply.rgb;
+	color.rgb = color.rgb + color_screen.rgb - color.rgb * color_screen.rgb;
+	COLOR = color;
+}
