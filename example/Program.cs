@@ -52,10 +52,11 @@ unsafe
     foreach (var part in node.PartOpacities)
         Console.WriteLine($"part {part.Id} opacity = {part.Model.GetPartOpacities()[part.Index]:F3}");
 }
+int meshes = 0;
 for (int i = 0; i < node.GetChildCount(); i++)
 {
     if (node.GetChild(i) is not MeshInstance2D mesh) continue;
     var vertices = (Vector2[])((ArrayMesh)mesh.Mesh).SurfaceGetArrays(0)[(int)Mesh.ArrayType.Vertex];
-    Console.WriteLine($"mesh {i}: z {mesh.ZIndex} visible {mesh.Visible} first vertex {vertices[0]}");
+    Console.WriteLine($"mesh {meshes++}: z {mesh.ZIndex} visible {mesh.Visible} first vertex {vertices[0]}");
 }
 node.QueueFree();
