@@ -14,9 +14,6 @@ namespace Brisaza.Live2D.Tests;
 /// </summary>
 public class JobTests
 {
-    private static MeshInstance2D[] Meshes(Node node) =>
-        Enumerable.Range(0, node.GetChildCount()).Select(i => node.GetChild(i)).OfType<MeshInstance2D>().ToArray();
-
     private static Vector2 FirstVertex(MeshInstance2D mesh) =>
         ((Vector2[])((ArrayMesh)mesh.Mesh).SurfaceGetArrays(0)[(int)Mesh.ArrayType.Vertex])[0];
 
@@ -30,8 +27,8 @@ public class JobTests
         var model = node.Parameters[0].Model;
         Assert.True(model.IsLoaded);
         Assert.NotNull(model.Textures.Single());
-        var meshes = Meshes(node);
-        Assert.Equal(model.DrawableCount, meshes.Length);
+        var meshes = TestScene.Children<MeshInstance2D>(node);
+        Assert.Equal(model.DrawableCount, meshes.Count);
         Assert.All(meshes, m => Assert.Same(model.Textures[0], ((ShaderMaterial)m.Material).GetShaderParameter("tex_main")));
 
         // Only the event controller's frames place the model.
@@ -64,7 +61,7 @@ public class JobTests
         using var scene = new TestScene();
         var node = scene.Load();
         scene.Frames(2);
-        var meshes = Meshes(node);
+        var meshes = TestScene.Children<MeshInstance2D>(node);
         var model = node.Parameters[0].Model;
         var face = FirstVertex(meshes[1]);
         var shadow = (ShaderMaterial)meshes[8].Material;
@@ -85,7 +82,7 @@ public class JobTests
         Assert.Equal(new Color(0, 0, 0, 1), (Color)shadow.GetShaderParameter("color_screen"));
         Assert.Equal(new Color(1, 1, 1, 1), (Color)shadow.GetShaderParameter("color_multiply"));
         int* renderOrders = model.GetRenderOrders();
-        for (int i = 0; i < meshes.Length; i++) Assert.Equal(renderOrders[i], meshes[i].ZIndex);
+        for (int i = 0; i < meshes.Count; i++) Assert.Equal(renderOrders[i], meshes[i].ZIndex);
         Assert.True(meshes[1].ZIndex < meshes[2].ZIndex);
     }
 

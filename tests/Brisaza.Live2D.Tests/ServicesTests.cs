@@ -54,8 +54,8 @@ public class ServicesTests
         using var scene = new TestScene();
         var node = scene.Load();
 
-        Assert.Equal(SampleShaders, Children<MeshInstance2D>(node).Select(ShaderName));
-        var maskMeshes = Children<SubViewport>(node).SelectMany(Children<MeshInstance2D>).ToList();
+        Assert.Equal(SampleShaders, TestScene.Children<MeshInstance2D>(node).Select(ShaderName));
+        var maskMeshes = TestScene.Children<SubViewport>(node).SelectMany(TestScene.Children<MeshInstance2D>).ToList();
         Assert.Single(maskMeshes);
         Assert.Equal("mask", ShaderName(maskMeshes[0]));
     }
@@ -78,7 +78,7 @@ public class ServicesTests
         string log = TestScene.CaptureLog(() => node = scene.Load());
 
         Assert.Contains("[Error] [LIVE2D] BuildModel: drawable[13] SKIPPED", log);
-        var meshes = Children<MeshInstance2D>(node);
+        var meshes = TestScene.Children<MeshInstance2D>(node);
         Assert.Equal(SampleShaders[..13], meshes.Select(ShaderName));
         Assert.Equal(alphaAdd, ((ShaderMaterial)meshes[7].Material).Shader.Code);
     }
@@ -96,14 +96,6 @@ public class ServicesTests
         scene.Events._Process(0.016);
 
         Assert.Equal(["early", "first zero", "second zero", "late"], calls);
-    }
-
-    private static List<T> Children<T>(Node node)
-    {
-        var list = new List<T>();
-        for (int i = 0; i < node.GetChildCount(); i++)
-            if (node.GetChild(i) is T child) list.Add(child);
-        return list;
     }
 
     // The name, less "2d_cubism_", of the Default shader whose text the mesh's material holds.

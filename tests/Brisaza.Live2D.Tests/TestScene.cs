@@ -5,6 +5,7 @@
  * real clock. Tests run one at a time: the mods and the console are shared.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -62,6 +63,12 @@ internal sealed class TestScene : IDisposable
             Events._Process(0.016);
         }
     }
+
+    /// <summary>
+    /// The node's children of type T, in order.
+    /// </summary>
+    public static List<T> Children<T>(Node node) =>
+        Enumerable.Range(0, node.GetChildCount()).Select(node.GetChild).OfType<T>().ToList();
 
     /// <summary>
     /// Everything the logger printed while the action ran.
