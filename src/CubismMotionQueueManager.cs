@@ -1,8 +1,9 @@
 /*
  * Plays motions in the order they were started, each over the ones before it. Starting a motion
- * fades out every motion already playing over that motion's own FadeOutSeconds; an entry is
- * dropped once the time reaches its end, so a motion with no end of its own (an expression, a
- * looping motion) plays until a newer one has faded it out or StopAllMotions drops it.
+ * fades out every motion already playing over that motion's own FadeOutSeconds; once the time
+ * reaches an entry's end it is applied one last time, so its last values land, and then dropped.
+ * A motion with no end of its own (an expression, a looping motion) plays until a newer one has
+ * faded it out or StopAllMotions drops it.
  */
 using System.Collections.Generic;
 
@@ -41,13 +42,8 @@ public class CubismMotionQueueManager
     {
         foreach (var entry in _entries)
         {
-            if (entry.EndTime >= 0f && userTimeSeconds >= entry.EndTime)
-            {
-                entry.IsFinished = true;
-                continue;
-            }
-
             entry.Motion.UpdateParameters(model, entry, userTimeSeconds);
+            entry.IsFinished = entry.EndTime >= 0f && userTimeSeconds >= entry.EndTime;
         }
 
         _entries.RemoveAll(entry => entry.IsFinished);

@@ -94,12 +94,12 @@ public class MotionTests
         Assert.Equal(0.75f, v[node.FindParameter("ParamEyeBallY").Index]);
     }
 
-    // At 2.5 s a looping motion of 2 s is back at 0.5 s; a non-looping one has ended and leaves
-    // the value alone.
+    // At 2.5 s a looping motion of 2 s is back at 0.5 s and at 3 s at 1 s; a non-looping one
+    // applies its last value on the frame past its end, then leaves the value alone.
     [Theory]
-    [InlineData(true, 0.5f)]
-    [InlineData(false, 7f)]
-    public unsafe void LoopWrapsAndNonLoopingEnds(bool loop, float expected)
+    [InlineData(true, 0.5f, 1f)]
+    [InlineData(false, 2f, 7f)]
+    public unsafe void LoopWrapsAndNonLoopingEnds(bool loop, float atEnd, float after)
     {
         using var scene = new TestScene();
         var x = scene.Load().FindParameter("ParamAngleX");
@@ -110,7 +110,10 @@ public class MotionTests
         Assert.Equal(1.5f, v[x.Index], 4);
         v[x.Index] = 7f;
         queue.DoUpdateMotion(x.Model, 2.5f);
-        Assert.Equal(expected, v[x.Index], 4);
+        Assert.Equal(atEnd, v[x.Index], 4);
+        v[x.Index] = 7f;
+        queue.DoUpdateMotion(x.Model, 3f);
+        Assert.Equal(after, v[x.Index], 4);
     }
 
     // Sine fade-in over 1 s from the start (a quarter in: 0.146); a curve with its own FadeInTime
