@@ -22,6 +22,6 @@ void fragment() {
 	color.rgb = color.rgb + color_screen.rgb - color.rgb * color_screen.rgb;
 	vec2 mask_uv = (local_position - mesh_offset) * mask_scale / vec2(textureSize(tex_mask, 0));
 	vec4 mask = texture(tex_mask, mask_uv);
-	color.a *= 1.0 - dot(mask, channel);
+	color.a *= 1.0 - clamp(dot(mask, channel), 0.0, 1.0);
 	COLOR = color;
 }

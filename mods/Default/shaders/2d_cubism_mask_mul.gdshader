@@ -1,4 +1,6 @@
 shader_type canvas_item;
+// blend_mul multiplies by the colour alone and ignores alpha, so alpha is folded into the
+// colour: it moves toward white, which changes nothing, as alpha falls to 0.
 render_mode blend_mul;
 
 uniform sampler2D tex_main;
@@ -22,6 +24,7 @@ void fragment() {
 	color.rgb = color.rgb + color_screen.rgb - color.rgb * color_screen.rgb;
 	vec2 mask_uv = (local_position - mesh_offset) * mask_scale / vec2(textureSize(tex_mask, 0));
 	vec4 mask = texture(tex_mask, mask_uv);
-	color.a *= dot(mask, channel);
+	color.a *= clamp(dot(mask, channel), 0.0, 1.0);
+	color.rgb = mix(vec3(1.0), color.rgb, color.a);
 	COLOR = color;
 }
