@@ -25,8 +25,8 @@ public class CanvasItem : Node
     {
         for (Node node = GetParent(); node != null; node = node.GetParent())
         {
-            if (node is Window window) return new Rect2(Vector2.Zero, new Vector2(window.Size.X, window.Size.Y));
-            if (node is SubViewport sub) return new Rect2(Vector2.Zero, new Vector2(sub.Size.X, sub.Size.Y));
+            if (node is Window window) return new Rect2(new Vector2(window.Size.X, window.Size.Y));
+            if (node is SubViewport sub) return new Rect2(new Vector2(sub.Size.X, sub.Size.Y));
         }
         return default;
     }

@@ -30,9 +30,6 @@ public record struct Vector2
     /// <summary>(1, 1).</summary>
     public static Vector2 One => new(1, 1);
 
-    /// <summary>Adds component-wise.</summary>
-    public static Vector2 operator +(Vector2 left, Vector2 right) => new(left.X + right.X, left.Y + right.Y);
-
     /// <summary>Subtracts component-wise.</summary>
     public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
 
@@ -85,18 +82,11 @@ public record struct Vector3
     }
 }
 
-/// <summary>A 2D rectangle.</summary>
+/// <summary>A 2D rectangle; only its size is kept.</summary>
 public record struct Rect2
 {
-    /// <summary>Makes a rectangle from its corner and size.</summary>
-    public Rect2(Vector2 position, Vector2 size)
-    {
-        Position = position;
-        Size = size;
-    }
-
-    /// <summary>The top-left corner.</summary>
-    public Vector2 Position { get; set; }
+    /// <summary>Makes a rectangle of the given size.</summary>
+    public Rect2(Vector2 size) => Size = size;
 
     /// <summary>The size.</summary>
     public Vector2 Size { get; set; }

@@ -121,19 +121,14 @@ public class Image : Resource
     }
 }
 
-/// <summary>Base of 2D textures.</summary>
-public class Texture2D : Resource
-{
-}
-
 /// <summary>A texture made from an Image.</summary>
-public class ImageTexture : Texture2D
+public class ImageTexture : Resource
 {
     /// <summary>A texture holding the image.</summary>
     public static ImageTexture CreateFromImage(Image image) => new();
 }
 
 /// <summary>The texture a Viewport draws into.</summary>
-public class ViewportTexture : Texture2D
+public class ViewportTexture : Resource
 {
 }

@@ -48,7 +48,7 @@ public class ModManager
             foreach (var dir in Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.Ordinal))
             {
                 string id = Path.GetFileName(dir);
-                manager._mods[id] = new ModInfo(id, new FolderFileProvider(dir));
+                manager._mods[id] = new ModInfo(new FolderFileProvider(dir));
                 found.Add(id);
             }
         }
