@@ -32,11 +32,6 @@ public class CubismMotionQueueEntry
     public float EndTime { get; private set; }
 
     /// <summary>
-    /// Whether the motion has ended.
-    /// </summary>
-    public bool IsFinished { get; internal set; }
-
-    /// <summary>
     /// Fades the motion out from the given time over the given seconds, unless it ends sooner.
     /// </summary>
     internal void StartFadeOut(float fadeOutSeconds, float userTimeSeconds)

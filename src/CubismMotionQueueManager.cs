@@ -43,10 +43,9 @@ public class CubismMotionQueueManager
         foreach (var entry in _entries)
         {
             entry.Motion.UpdateParameters(model, entry, userTimeSeconds);
-            entry.IsFinished = entry.EndTime >= 0f && userTimeSeconds >= entry.EndTime;
         }
 
-        _entries.RemoveAll(entry => entry.IsFinished);
+        _entries.RemoveAll(entry => entry.EndTime >= 0f && userTimeSeconds >= entry.EndTime);
     }
 
     /// <summary>
