@@ -152,7 +152,7 @@ public class CubismRenderer2D
             }
 
             var material = new Godot.ShaderMaterial { Shader = shader };
-            material.SetShaderParameter("color_base", new Color(1f, 1f, 1f, 1f));
+            material.SetShaderParameter("color_base", new Color(1f, 1f, 1f, op));
             material.SetShaderParameter("color_multiply", new Color(1f, 1f, 1f, 1f));
             material.SetShaderParameter("color_screen", new Color(0f, 0f, 0f, 0f));
             material.SetShaderParameter("channel", new Color(0f, 0f, 0f, 0f));
@@ -181,7 +181,7 @@ public class CubismRenderer2D
 
             meshInstance.Material = material;
             if (tex == null) GameLogger.Log("LIVE2D", $"BuildModel: drawable[{i}] texture MISSING (texIndex={texIdx})", LogLevel.Warning);
-            meshInstance.Visible = true;
+            meshInstance.Visible = (model.GetDynamicFlags()[i] & 1) != 0;
             _parentNode.AddChild(meshInstance);
             GameLogger.Log("LIVE2D", $"BuildModel: drawable[{i}] materialSet={meshInstance.Material != null} visible={meshInstance.Visible} parent={meshInstance.GetParent()?.Name}", LogLevel.Info);
             _meshInstances[i] = meshInstance;
@@ -274,6 +274,7 @@ public class CubismRenderer2D
             for (int m = 0; m < mc; m++)
             {
                 int di = maskIndices[m];
+                if (di < 0 || di >= model.DrawableCount) continue;
                 int vc = model.GetVertexCounts()[di];
                 var vp = (CubismCoreBindings.csmVector2*)(nint)model.GetVertexPositions()[di];
                 for (int v = 0; v < vc; v++)
@@ -309,6 +310,7 @@ public class CubismRenderer2D
             for (int m = 0; m < mc; m++)
             {
                 int di = maskIndices[m];
+                if (di < 0 || di >= model.DrawableCount) continue;
                 var mi2d = new Godot.MeshInstance2D();
                 svp.AddChild(mi2d);
                 group.MaskMeshes[m] = mi2d;

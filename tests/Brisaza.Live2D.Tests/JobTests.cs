@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Brisaza.Core.Mods;
 using Brisaza.Live2D.Cubism.Framework;
@@ -58,10 +59,15 @@ public class JobTests
     [Fact]
     public unsafe void MeshesFollowTheCoreEachFrame()
     {
-        using var scene = new TestScene();
-        var node = scene.Load();
-        scene.Frames(2);
+        // Mouth starts hidden and Cheek half transparent: the meshes show that before any frame.
+        string moc = File.ReadAllText(Path.Combine(TestScene.RepoRoot, "stubs", "mods", "Sample", "models", "sample", "sample.moc3"))
+            .Replace("drawable Mouth 0 0 0 320 1", "drawable Mouth 0 0 0 320 0").Replace("drawable Cheek 0 0 1 330 1", "drawable Cheek 0 0 1 330 0.5");
+        using var scene = new TestScene(TestScene.CopySample("Faded", ("models/sample/sample.moc3", moc)));
+        var node = scene.Load(new Live2DModelConfig { ModelPath = TestScene.SampleModel, ModId = "Faded", NodeName = "Model" });
         var meshes = TestScene.Children<MeshInstance2D>(node);
+        Assert.False(meshes[6].Visible);
+        Assert.Equal(0.5f, ((Color)((ShaderMaterial)meshes[7].Material).GetShaderParameter("color_base")).A);
+        scene.Frames(2);
         var model = node.Parameters[0].Model;
         var face = FirstVertex(meshes[1]);
         var shadow = (ShaderMaterial)meshes[8].Material;
