@@ -154,25 +154,33 @@ public static class CubismMath
     {
         const float epsilon = 1e-7f;
 
-        // a, b, c and d are successive gaps between control times, with a taken from the target.
-        // Every normalized coefficient below is divided by a, so targetTime must differ from
-        // cp0Time.
+        // a is the gap from the target to cp0Time and b, c and d are successive gaps between control
+        // times, so the curve's time minus the target is the cubic below in the curve parameter.
         var a = cp0Time - targetTime;
         var b = cp1Time - cp0Time;
         var c = cp2Time - cp1Time;
         var d = cp3Time - cp2Time;
 
         // Polynomial coefficients
-        var cubic = d - b;
-        var quadratic = 2.0f * (d - (2.0f * c) + b);
-        var linear = 3.0f * (c - b);
-        var constant = -b;
+        var cubic = b - (2.0f * c) + d;
+        var quadratic = 3.0f * (c - b);
+        var linear = 3.0f * b;
+        var constant = a;
+
+        // Evenly spaced control times leave no cubic term, and one under a thousandth of the span
+        // would blow up the normalized coefficients. The curve is then solved as a quadratic, in a
+        // form that holds when that term is zero too, for the root whose slope is positive, as the
+        // time rises along the curve.
+        if (MathF.Abs(cubic) < 1e-3f * (cp3Time - cp0Time))
+        {
+            return -2.0f * constant / (linear + MathF.Sqrt((linear * linear) - (4.0f * quadratic * constant)));
+        }
 
         // Normalized coefficients
-        var ca = cubic / a;
-        var cb = quadratic / a;
-        var cc = linear / a;
-        var cd = constant / a;
+        var ca = cubic / cubic;
+        var cb = quadratic / cubic;
+        var cc = linear / cubic;
+        var cd = constant / cubic;
 
         // After dividing through by ca, r and q are the usual depressed-cubic terms. The sign of
         // r² − q³ picks between the three-real-root branch and the one-root branch.
@@ -188,24 +196,28 @@ public static class CubismMath
             discriminant = 0.0f;
         }
 
-        // Only the root using θ/3 is returned; the other two roots are not computed.
+        // Of three real roots, the one inside [0, 1] is the curve parameter: it lies nearest 0.5.
         if (discriminant < 0.0f)
         {
             // Three real roots
             var theta = MathF.Acos(r / MathF.Sqrt(q3));
             var sqrtQ = MathF.Sqrt(q);
-            return (-2.0f * sqrtQ * MathF.Cos(theta / 3.0f)) - (cb / (3.0f * ca));
+            var best = 0.0f;
+            for (var k = 0; k < 3; k++)
+            {
+                var root = (2.0f * sqrtQ * MathF.Cos((theta - (2.0f * MathF.PI * k)) / 3.0f)) - (cb / (3.0f * ca));
+                if (k == 0 || MathF.Abs(root - 0.5f) < MathF.Abs(best - 0.5f)) best = root;
+            }
+            return best;
         }
 
-        // s is the cube root of |r + √D|, and the sign of t follows the sign of r. The result is s
-        // − t shifted by cb/(3ca).
+        // s is the signed cube root of r ± √D, with √D taking the sign of r so that nothing
+        // cancels, and t = q / s is the other one. The result is s + t shifted by cb/(3ca).
         var sqrtDiscriminant = MathF.Sqrt(discriminant);
-        var s = MathF.Cbrt(MathF.Abs(r + sqrtDiscriminant));
-        var t = r > 0.0f
-            ? MathF.Cbrt(MathF.Abs(r - sqrtDiscriminant))
-            : -MathF.Cbrt(MathF.Abs(r - sqrtDiscriminant));
+        var s = MathF.Cbrt(r + MathF.CopySign(sqrtDiscriminant, r));
+        var t = s == 0.0f ? 0.0f : q / s;
 
-        return s - t - (cb / (3.0f * ca));
+        return s + t - (cb / (3.0f * ca));
     }
 
     /// <summary>

@@ -94,6 +94,19 @@ public class MotionTests
         Assert.Equal(0.75f, v[node.FindParameter("ParamEyeBallY").Index]);
     }
 
+    // The closed-form solver finds the curve parameter whose time is the target: evenly spaced
+    // control times (no cubic term), three real roots, and one.
+    [Theory]
+    [InlineData(0f, 1f / 3f, 2f / 3f, 1f, 0.5f)]
+    [InlineData(0f, 0.1f, 0.9f, 1f, 0.2f)]
+    [InlineData(0f, 0.4f, 0.5f, 1f, 0.3f)]
+    public void CardanoFindsTheCurveParameter(float cp0, float cp1, float cp2, float cp3, float target)
+    {
+        float t = CubismMath.CardanoAlgorithmForBezier(cp0, cp1, cp2, cp3, target);
+        Assert.InRange(t, 0f, 1f);
+        Assert.Equal(target, CubismMath.BezierEvaluate(0f, cp0, 0f, cp1, 0f, cp2, 1f, cp3, t), 4);
+    }
+
     // At 2.5 s a looping motion of 2 s is back at 0.5 s and at 3 s at 1 s; a non-looping one
     // applies its last value on the frame past its end, then leaves the value alone.
     [Theory]
