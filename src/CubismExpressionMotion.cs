@@ -34,7 +34,7 @@ public class CubismExpressionMotion : ACubismMotion
     {
         // Malformed JSON throws here, so a bad file fails when the expression is built rather than
         // during playback.
-        var doc = JsonDocument.Parse(jsonBytes);
+        using var doc = JsonDocument.Parse(jsonBytes);
         var root = doc.RootElement;
 
         // Parse fade times

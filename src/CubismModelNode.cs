@@ -109,6 +109,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
 
         _modelDir = relativePath.Contains('/') ? relativePath.Substring(0, relativePath.LastIndexOf('/')) : "";
 
+        var previousModel = _nativeModel;
         _nativeModel = new CubismNativeModel();
         _nativeModel.LoadFromProvider(data, _modelDir, _fileProvider);
         if (!_nativeModel.IsLoaded)
@@ -116,6 +117,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
             GameLogger.Log("LIVE2D", $"LoadModelFromMod: native model load failed for '{relativePath}'", LogLevel.Error);
             return;
         }
+        previousModel?.Dispose();
 
         FinishSetup(data);
     }
@@ -128,7 +130,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
         SetupParts();
         SetupEffects();
 
-        _renderer = new CubismRenderer2D(this);
+        _renderer ??= new CubismRenderer2D(this);
         _nativeModel.UpdateModel();
         _renderer.BuildModel(_nativeModel);
 
@@ -186,6 +188,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
 
     public override void _ExitTree()
     {
+        GetNodeOrNull<SceneEventController>("/root/EventController")?.RemoveUpdateEventListener(this);
         _nativeModel?.Dispose();
         _nativeModel = null;
         _loaded = false;

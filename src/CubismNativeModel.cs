@@ -177,7 +177,7 @@ namespace Brisaza.Live2D.Cubism.Framework
         public void LoadFromProvider(byte[] model3JsonBytes, string modelDir, IModFileProvider provider)
         {
             // Parse model3.json
-            var doc = JsonDocument.Parse(model3JsonBytes);
+            using var doc = JsonDocument.Parse(model3JsonBytes);
             var refs = doc.RootElement.GetProperty("FileReferences");
 
             // Read .moc3

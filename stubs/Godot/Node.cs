@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Godot 4 engine's C# API (GodotSharp): the node tree. Nodes keep their name,
- * parent and children. There is no frame loop, so QueueFree takes the node out of the tree at
- * once and calls _ExitTree down its subtree, children before their parent as the engine does.
+ * parent and children. There is no frame loop, so QueueFree at once calls _ExitTree down the
+ * node's subtree, children before their parent and still in the tree as the engine does, then
+ * takes the node out of the tree.
  * An absolute path "/root/..." resolves from the top ancestor when that one is named "root".
  */
 using System;
@@ -93,12 +94,12 @@ public class Node : GodotObject
         return node as T;
     }
 
-    /// <summary>Frees the node: it leaves its parent and _ExitTree runs down its subtree.</summary>
+    /// <summary>Frees the node: _ExitTree runs down its subtree, then it leaves its parent.</summary>
     public void QueueFree()
     {
+        PropagateExitTree();
         _parent?._children.Remove(this);
         _parent = null;
-        PropagateExitTree();
     }
 
     /// <summary>Called each frame.</summary>

@@ -162,7 +162,7 @@ public class JobTests
         var model = node.Parameters[0].Model;
 
         node.QueueFree();
-        // The controller still calls the node; a frame that touched the released model would throw.
+        // A later frame that touched the released model would throw.
         scene.Frames(2);
 
         Assert.False(model.IsLoaded);

@@ -33,6 +33,11 @@ public class ServicesTests
 
         Assert.Equal(10, walked.Parameters.Length);
         Assert.Equal(9, named.Parameters.Length);
+
+        // Loading again on the same node swaps its meshes for the new model's.
+        walked.LoadModelFromMod(TestScene.SampleModel, "Sample");
+        Assert.Equal(9, walked.Parameters.Length);
+        Assert.Equal(14, TestScene.Children<MeshInstance2D>(walked).Count);
     }
 
     [Fact]

@@ -23,6 +23,12 @@ public partial class SceneEventController : Node
     public void AddUpdateEventListener(IOnUpdateEvent listener) => _updateListeners.Add(listener);
 
     /// <summary>
+    /// Stops updating a listener, however many times it was registered.
+    /// </summary>
+    /// <param name="listener">The listener.</param>
+    public void RemoveUpdateEventListener(IOnUpdateEvent listener) => _updateListeners.RemoveAll(l => l == listener);
+
+    /// <summary>
     /// Calls every listener's OnUpdate in priority order.
     /// </summary>
     /// <param name="delta">Seconds since the last frame.</param>
