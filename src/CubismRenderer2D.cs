@@ -37,6 +37,7 @@ public class CubismRenderer2D
         int* orders = model.GetRenderOrders();
         GameLogger.Log("LIVE2D", "BuildModel S1: renderOrders ptr ok", LogLevel.Info);
         byte* flags = model.GetConstantFlags();
+        byte* dynamicFlags = model.GetDynamicFlags();
         int* texIndices = model.GetTextureIndices();
         int* vertexCounts = model.GetVertexCounts();
         CubismCoreBindings.csmVector2** positions = model.GetVertexPositions();
@@ -181,7 +182,7 @@ public class CubismRenderer2D
 
             meshInstance.Material = material;
             if (tex == null) GameLogger.Log("LIVE2D", $"BuildModel: drawable[{i}] texture MISSING (texIndex={texIdx})", LogLevel.Warning);
-            meshInstance.Visible = (model.GetDynamicFlags()[i] & 1) != 0;
+            meshInstance.Visible = (dynamicFlags[i] & 1) != 0;
             _parentNode.AddChild(meshInstance);
             GameLogger.Log("LIVE2D", $"BuildModel: drawable[{i}] materialSet={meshInstance.Material != null} visible={meshInstance.Visible} parent={meshInstance.GetParent()?.Name}", LogLevel.Info);
             _meshInstances[i] = meshInstance;
