@@ -35,7 +35,7 @@ public class CubismRenderer2D
         GameLogger.Log("LIVE2D", $"BuildModel ENTER: drawables={drawableCount} textures={model.Textures?.Length ?? 0} ppu={model.PixelsPerUnit} canvas={model.CanvasWidth}x{model.CanvasHeight}", LogLevel.Info);
 
         int* orders = model.GetRenderOrders();
-        GameLogger.Log("LIVE2D", "BuildModel S1: renderOrders ptr ok", LogLevel.Info);
+        GameLogger.Log("LIVE2D", "BuildModel: renderOrders ptr ok", LogLevel.Info);
         byte* flags = model.GetConstantFlags();
         byte* dynamicFlags = model.GetDynamicFlags();
         int* texIndices = model.GetTextureIndices();
@@ -46,7 +46,7 @@ public class CubismRenderer2D
         ushort** indices = model.GetIndices();
         float* opacities = model.GetOpacities();
         int* maskCounts = model.GetMaskCounts();
-        GameLogger.Log("LIVE2D", "BuildModel S2: all native ptrs fetched", LogLevel.Info);
+        GameLogger.Log("LIVE2D", "BuildModel: all native ptrs fetched", LogLevel.Info);
 
         // Log the first 10 render orders
         System.Text.StringBuilder ro = new System.Text.StringBuilder("renderOrders: ");
@@ -60,7 +60,7 @@ public class CubismRenderer2D
                 GameLogger.Log("LIVE2D", $"BuildModel BAD_RO: renderOrders[{i}]={o} — OUT OF RANGE [0,{drawableCount-1}]", LogLevel.Info);
             }
         }
-        GameLogger.Log("LIVE2D", "BuildModel S3: renderOrders validated", LogLevel.Info);
+        GameLogger.Log("LIVE2D", "BuildModel: renderOrders validated", LogLevel.Info);
 
         // Compute raw vertex bounds
         {
@@ -69,7 +69,7 @@ public class CubismRenderer2D
             {
                 int vc = vertexCounts[di];
                 if (vc <= 0 || vc > 100_000) { GameLogger.Log("LIVE2D", $"BuildModel BOUNDS_DIAG: di={di} vc={vc} SKIP", LogLevel.Info); continue; }
-                var vp = (CubismCoreBindings.csmVector2*)(nint)positions[di];
+                var vp = positions[di];
                 if (di == 0) GameLogger.Log("LIVE2D", $"BuildModel: drawable[0] vc={vc} vp0=({vp[0].X},{vp[0].Y})", LogLevel.Info);
                 for (int vi = 0; vi < vc; vi++)
                 {
@@ -87,7 +87,7 @@ public class CubismRenderer2D
         {
             int vc = vertexCounts[di];
             if (vc <= 0 || vc > 100_000) continue;
-            var uv = (CubismCoreBindings.csmVector2*)(nint)uvs[di];
+            var uv = uvs[di];
             float minU = 2f, maxU = -1f, minV = 2f, maxV = -1f;
             for (int vi = 0; vi < vc; vi++)
             {
@@ -103,7 +103,7 @@ public class CubismRenderer2D
         BuildMaskGroups(model, maskCounts);
         SetupMaskViewports(model);
 
-        GameLogger.Log("LIVE2D", $"BuildModel S4: entering mesh loop, dc={drawableCount}", LogLevel.Info);
+        GameLogger.Log("LIVE2D", $"BuildModel: entering mesh loop, dc={drawableCount}", LogLevel.Info);
         for (int i = 0; i < drawableCount; i++)
         {
             int vc = vertexCounts[i];
@@ -118,13 +118,13 @@ public class CubismRenderer2D
             var uvsArr = new Godot.Vector2[vc];
             var indicesArr = new int[ic];
 
-            var vPosPtr = (CubismCoreBindings.csmVector2*)(nint)positions[i];
-            var vUvPtr = (CubismCoreBindings.csmVector2*)(nint)uvs[i];
-            var indexPtr = (ushort*)(nint)indices[i];
+            var vPosPtr = positions[i];
+            var vUvPtr = uvs[i];
+            var indexPtr = indices[i];
             for (int v = 0; v < vc; v++)
             {
-                float px = vPosPtr[v].X * _model!.PixelsPerUnit;
-                float py = -vPosPtr[v].Y * _model!.PixelsPerUnit;
+                float px = vPosPtr[v].X * _model.PixelsPerUnit;
+                float py = -vPosPtr[v].Y * _model.PixelsPerUnit;
                 verts[v] = new Vector2(px, py);
                 uvsArr[v] = new Vector2(vUvPtr[v].X, 1.0f - vUvPtr[v].Y);
             }
@@ -182,7 +182,7 @@ public class CubismRenderer2D
 
             meshInstance.Material = material;
             if (tex == null) GameLogger.Log("LIVE2D", $"BuildModel: drawable[{i}] texture MISSING (texIndex={texIdx})", LogLevel.Warning);
-            meshInstance.Visible = (dynamicFlags[i] & 1) != 0;
+            meshInstance.Visible = (dynamicFlags[i] & CubismCoreBindings.IsVisible) != 0;
             _parentNode.AddChild(meshInstance);
             GameLogger.Log("LIVE2D", $"BuildModel: drawable[{i}] materialSet={meshInstance.Material != null} visible={meshInstance.Visible} parent={meshInstance.GetParent()?.Name}", LogLevel.Info);
             _meshInstances[i] = meshInstance;
@@ -226,7 +226,7 @@ public class CubismRenderer2D
             int mc = maskCounts[i];
             if (mc == 0) continue;
 
-            int* maskPtr = (int*)(nint)masksPtr[i];
+            int* maskPtr = masksPtr[i];
             int[] cur = new int[mc];
             for (int m = 0; m < mc; m++) cur[m] = maskPtr[m];
             Array.Sort(cur);
@@ -277,7 +277,7 @@ public class CubismRenderer2D
                 int di = maskIndices[m];
                 if (di < 0 || di >= model.DrawableCount) continue;
                 int vc = model.GetVertexCounts()[di];
-                var vp = (CubismCoreBindings.csmVector2*)(nint)model.GetVertexPositions()[di];
+                var vp = model.GetVertexPositions()[di];
                 for (int v = 0; v < vc; v++)
                 {
                     float px = vp[v].X * ppu;
@@ -336,9 +336,9 @@ public class CubismRenderer2D
         var uvsArr = new Godot.Vector2[vc];
         var indicesArr = new int[ic];
 
-        var vPosPtr = (CubismCoreBindings.csmVector2*)(nint)model.GetVertexPositions()[drawableIndex];
-        var vUvPtr = (CubismCoreBindings.csmVector2*)(nint)model.GetVertexUvs()[drawableIndex];
-        var indexPtr = (ushort*)(nint)model.GetIndices()[drawableIndex];
+        var vPosPtr = model.GetVertexPositions()[drawableIndex];
+        var vUvPtr = model.GetVertexUvs()[drawableIndex];
+        var indexPtr = model.GetIndices()[drawableIndex];
 
         float ppu = model.PixelsPerUnit;
         for (int v = 0; v < vc; v++)
@@ -384,8 +384,8 @@ public class CubismRenderer2D
         byte* dynamicFlags = _model.GetDynamicFlags();
         float* opacities = _model.GetOpacities();
         int* renderOrders = _model.GetRenderOrders();
-        Brisaza.Live2D.Cubism.Core.CubismCoreBindings.csmVector4* mulColors = _model.GetMultiplyColors();
-        Brisaza.Live2D.Cubism.Core.CubismCoreBindings.csmVector4* scrColors = _model.GetScreenColors();
+        CubismCoreBindings.csmVector4* mulColors = _model.GetMultiplyColors();
+        CubismCoreBindings.csmVector4* scrColors = _model.GetScreenColors();
 
         int drawableCount = _model.DrawableCount;
 
@@ -397,8 +397,8 @@ public class CubismRenderer2D
             byte flags = dynamicFlags[i];
 
             // Bit 2: visibility changed, bit 1: is visible
-            if ((flags & 2) != 0)
-                meshInstance.Visible = (flags & 1) != 0;
+            if ((flags & CubismCoreBindings.VisibilityDidChange) != 0)
+                meshInstance.Visible = (flags & CubismCoreBindings.IsVisible) != 0;
 
             meshInstance.ZIndex = renderOrders[i];
 
@@ -410,11 +410,11 @@ public class CubismRenderer2D
                 material.SetShaderParameter("color_screen", new Godot.Color(sc.X, sc.Y, sc.Z, sc.W));
 
                 // Only update color_base when opacity changes.
-                if ((flags & 4) != 0)
+                if ((flags & CubismCoreBindings.OpacityDidChange) != 0)
                     material.SetShaderParameter("color_base", new Godot.Color(1f, 1f, 1f, opacities[i]));
             }
 
-            if ((flags & 32) != 0)
+            if ((flags & CubismCoreBindings.VertexPositionsDidChange) != 0)
             {
                 var arrayMesh = meshInstance.Mesh as Godot.ArrayMesh;
                 if (arrayMesh != null) UpdateMeshVertices(i, arrayMesh);
@@ -454,7 +454,7 @@ public class CubismRenderer2D
                 int di = maskIndices[m];
                 if (di < 0 || di >= dc) continue;
                 int vc = vertexCounts[di];
-                var vp = (CubismCoreBindings.csmVector2*)(nint)positions[di];
+                var vp = positions[di];
                 for (int v = 0; v < vc; v++)
                 {
                     float px = vp[v].X * ppu;
@@ -496,7 +496,7 @@ public class CubismRenderer2D
             {
                 int di = maskIndices[m];
                 if (di < 0 || di >= dc) continue;
-                bool drawableChanged = (dynamicFlags[di] & 32) != 0;
+                bool drawableChanged = (dynamicFlags[di] & CubismCoreBindings.VertexPositionsDidChange) != 0;
                 if (!drawableChanged && !boundsChanged) continue;
 
                 UpdateMaskMeshVertices(di, group.MaskArrayMeshes[m], g);
@@ -521,7 +521,7 @@ public class CubismRenderer2D
     {
         if (mesh == null) return;
         int vc = _model.GetVertexCounts()[drawableIndex];
-        var vPos = (CubismCoreBindings.csmVector2*)(nint)_model.GetVertexPositions()[drawableIndex];
+        var vPos = _model.GetVertexPositions()[drawableIndex];
         float ppu = _model.PixelsPerUnit;
 
         int stride = 8; // Vector2 = 2 * float32 = 8 bytes
@@ -552,7 +552,7 @@ public class CubismRenderer2D
         float ppu = _model.PixelsPerUnit;
 
         int vc = _model.GetVertexCounts()[drawableIndex];
-        var vPos = (CubismCoreBindings.csmVector2*)(nint)_model.GetVertexPositions()[drawableIndex];
+        var vPos = _model.GetVertexPositions()[drawableIndex];
 
         int stride = 8;
         byte[] bytes = new byte[vc * stride];
@@ -593,9 +593,9 @@ public class CubismRenderer2D
     {
         byte flags = constantFlags[drawableIndex];
         bool hasMask = maskCounts[drawableIndex] > 0;
-        bool isInverted = (flags & 8) != 0;
-        bool isAdd = (flags & 1) != 0;
-        bool isMul = (flags & 2) != 0;
+        bool isInverted = (flags & CubismCoreBindings.IsInvertedMask) != 0;
+        bool isAdd = (flags & CubismCoreBindings.BlendAdditive) != 0;
+        bool isMul = (flags & CubismCoreBindings.BlendMultiplicative) != 0;
 
         string name;
         if (!hasMask)
