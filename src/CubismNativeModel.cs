@@ -81,14 +81,14 @@ namespace Brisaza.Live2D.Cubism.Framework
             }
 
             // 1. Allocate an aligned buffer for the moc data
-            int byteCount = (mocBytes.Length + 64 - 1) / 64 * 64;
-            byte[] alignedBuffer = new byte[byteCount + 64];
+            int byteCount = (mocBytes.Length + CubismCoreBindings.AlignofMoc - 1) / CubismCoreBindings.AlignofMoc * CubismCoreBindings.AlignofMoc;
+            byte[] alignedBuffer = new byte[byteCount + CubismCoreBindings.AlignofMoc];
             _mocAlignedHandle = GCHandle.Alloc(alignedBuffer, GCHandleType.Pinned);
 
             try
             {
                 IntPtr alignedPtr = _mocAlignedHandle.AddrOfPinnedObject();
-                long alignedAddr = ((long)alignedPtr + 64L - 1L) / 64L * 64L;
+                long alignedAddr = ((long)alignedPtr + CubismCoreBindings.AlignofMoc - 1L) / CubismCoreBindings.AlignofMoc * CubismCoreBindings.AlignofMoc;
                 IntPtr alignedMocPtr = (IntPtr)alignedAddr;
 
                 Marshal.Copy(mocBytes, 0, alignedMocPtr, mocBytes.Length);
@@ -127,10 +127,10 @@ namespace Brisaza.Live2D.Cubism.Framework
                 // The destination buffer must be 16-byte aligned. The pinned GCHandle
                 // keeps the buffer in place for the lifetime of the model.
                 uint sizeofModel = CubismCoreBindings.csmGetSizeofModel(moc);
-                byte[] alignedModelBuffer = new byte[(int)sizeofModel + 16];
+                byte[] alignedModelBuffer = new byte[(int)sizeofModel + CubismCoreBindings.AlignofModel];
                 _modelAlignedHandle = GCHandle.Alloc(alignedModelBuffer, GCHandleType.Pinned);
                 IntPtr pinnedModelAddr = _modelAlignedHandle.AddrOfPinnedObject();
-                long alignedModelAddr = ((long)pinnedModelAddr + 16L - 1L) / 16L * 16L;
+                long alignedModelAddr = ((long)pinnedModelAddr + CubismCoreBindings.AlignofModel - 1L) / CubismCoreBindings.AlignofModel * CubismCoreBindings.AlignofModel;
                 IntPtr alignedModelPtr = (IntPtr)alignedModelAddr;
 
                 _model = CubismCoreBindings.csmInitializeModelInPlace(moc, (void*)alignedModelPtr, sizeofModel);
@@ -337,7 +337,7 @@ namespace Brisaza.Live2D.Cubism.Framework
         /// <summary>Reads a string from a pointer array at the specified index.</summary>
         public static unsafe string? ReadStringFromPtrArray(nint ptrArray, int index)
         {
-            byte* p = *(byte**)((IntPtr)ptrArray + index * IntPtr.Size);
+            byte* p = *(byte**)(ptrArray + index * IntPtr.Size);
             return Marshal.PtrToStringAnsi((nint)p);
         }
 
