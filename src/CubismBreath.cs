@@ -60,7 +60,7 @@ public class CubismBreath
                 // Dividing by Cycle makes one full wave last Cycle seconds. Example: Offset 0,
                 // Peak 0.5, Cycle 3.2 and Weight 0.5 at 0.8 seconds give sin(π/2) = 1, so 0.25 is
                 // added.
-                var t = _currentTime * 6.2831853f; // 2π in radians
+                var t = _currentTime * MathF.Tau;
                 var sinValue = breathParams.Offset + (breathParams.Peak * MathF.Sin(t / breathParams.Cycle));
                 // Apply the weighted sine wave value to the parameter
                 var paramValue = paramValues + i;

@@ -177,7 +177,7 @@ public static class CubismMath
         }
 
         // Normalized coefficients
-        var ca = cubic / cubic;
+        var ca = 1.0f;
         var cb = quadratic / cubic;
         var cc = linear / cubic;
         var cd = constant / cubic;

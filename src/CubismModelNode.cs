@@ -153,7 +153,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
         if (!_loaded) return;
 
         var now = Time.GetTicksMsec();
-        float dt = _lastTickMsec == 0 ? 0.016f : (float)(now - _lastTickMsec) / 1000f;
+        float dt = _lastTickMsec == 0 ? 0.016f : (now - _lastTickMsec) / 1000f;
         _lastTickMsec = now;
 
         DeferredApplyLayout();
