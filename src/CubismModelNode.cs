@@ -65,7 +65,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
 
     private ulong _lastTickMsec;
 
-    private bool _layoutLogged;
+    private bool _layoutApplied;
     private bool _loaded;
 
     public void LoadModelFromMod(string relativePath, string modId = null)
@@ -229,7 +229,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
 
     private void DeferredApplyLayout()
     {
-        if (_layoutLogged || ScaleFit == FitMode.None) return;
+        if (_layoutApplied || ScaleFit == FitMode.None) return;
 
         if (!_contentBoundsReady)
         {
@@ -270,7 +270,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
                 parentSize.Y * AnchorY - _contentCenter.Y * scale
             );
 
-            _layoutLogged = true;
+            _layoutApplied = true;
             GameLogger.Log("LIVE2D", $"ApplyLayout: parentSize={parentSize} contentSize={contentW}x{contentH} contentCenter={_contentCenter} scale={scale} pos={Position}", LogLevel.Info);
         }
     }
@@ -292,7 +292,7 @@ public partial class CubismModelNode : Node2D, IOnUpdateEvent, IEventPriority
             -matrix.TranslateY * fitScale
         );
 
-        _layoutLogged = true;
+        _layoutApplied = true;
         GameLogger.Log("LIVE2D", $"ApplyModelSettingLayout: matrixScale=({matrix.ScaleX:F3},{matrix.ScaleY:F3}) translate=({matrix.TranslateX:F3},{matrix.TranslateY:F3}) nodeScale={Scale} pos={Position}", LogLevel.Info);
     }
 
