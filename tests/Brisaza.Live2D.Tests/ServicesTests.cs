@@ -93,10 +93,13 @@ public class ServicesTests
     {
         using var scene = new TestScene();
         var calls = new List<string>();
-        scene.Events.AddUpdateEventListener(new PriorityListener("late", 5, calls));
+        var late = new PriorityListener("late", 5, calls);
+        scene.Events.AddUpdateEventListener(late);
         scene.Events.AddUpdateEventListener(new Listener("first zero", calls));
         scene.Events.AddUpdateEventListener(new PriorityListener("early", -1, calls));
         scene.Events.AddUpdateEventListener(new PriorityListener("second zero", 0, calls));
+        // A model node registers again on every reload; it is still updated once a frame.
+        scene.Events.AddUpdateEventListener(late);
 
         scene.Events._Process(0.016);
 

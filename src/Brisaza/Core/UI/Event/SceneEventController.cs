@@ -17,16 +17,19 @@ public partial class SceneEventController : Node
     private readonly List<IOnUpdateEvent> _updateListeners = new();
 
     /// <summary>
-    /// Registers a listener to be updated every frame.
+    /// Registers a listener to be updated every frame; one already registered stays as it is.
     /// </summary>
     /// <param name="listener">The listener.</param>
-    public void AddUpdateEventListener(IOnUpdateEvent listener) => _updateListeners.Add(listener);
+    public void AddUpdateEventListener(IOnUpdateEvent listener)
+    {
+        if (!_updateListeners.Contains(listener)) _updateListeners.Add(listener);
+    }
 
     /// <summary>
-    /// Stops updating a listener, however many times it was registered.
+    /// Stops updating a listener.
     /// </summary>
     /// <param name="listener">The listener.</param>
-    public void RemoveUpdateEventListener(IOnUpdateEvent listener) => _updateListeners.RemoveAll(l => l == listener);
+    public void RemoveUpdateEventListener(IOnUpdateEvent listener) => _updateListeners.Remove(listener);
 
     /// <summary>
     /// Calls every listener's OnUpdate in priority order.
